@@ -489,7 +489,7 @@ internal sealed class OpenWindows(Func<nint> host, Func<float> scale)
 
     // Description from the .exe's own version info, so titles say what the app
     // is instead of its file name.
-    private static string AppName(string exe)
+    internal static string AppName(string exe)
     {
         // Falls back to the file name when the version info is missing, blank or unreadable.
         try { var d = FileVersionInfo.GetVersionInfo(exe).FileDescription; if (!string.IsNullOrWhiteSpace(d)) return d.Trim(); }
