@@ -209,8 +209,11 @@ internal sealed class Apps
             // utility); one of them owns or has owned a window. Treating each
             // process as its own app showed a single Chrome several times.
             if (pids.Any(withWindows.Contains)) continue;
-            list.Add(new BackgroundApp { Exe = exe, AppId = app.Id, Name = app.Name,
-                Icon = _icons.TryGetValue(app.Id, out var cached) ? cached : await KitIcons.Png(app.Link, 32) });
+            // As in Icons(), an icon that can't be drawn leaves the app without one.
+            string? icon = null;
+            try { icon = _icons.TryGetValue(app.Id, out var cached) ? cached : await KitIcons.Png(app.Link, 32); }
+            catch (Exception ex) { Log.Warn($"apps: icon {app.Name}: {ex.Message}"); }
+            list.Add(new BackgroundApp { Exe = exe, AppId = app.Id, Name = app.Name, Icon = icon });
         }
         return new BackgroundList { Apps = list.OrderBy(x => x.Name).ToList() };
     }
@@ -252,21 +255,23 @@ internal sealed class Apps
     /// </summary>
     public AppsResult Quit(string exe)
     {
-        // The match is on the full image path, ignoring case, across all sessions.
+        // The match is on the full image path, ignoring case, across all sessions. Each id keeps
+        // the time from just before its image was read: a program that takes the id over once
+        // this process has exited starts later than that.
         var pids = Process.GetProcesses()
-            .Select(p => { using (p) return (Id: p.Id, Exe: OpenWindows.ImagePath((uint)p.Id)); })
+            .Select(p => { using (p) return (Id: p.Id, Seen: DateTime.Now, Exe: OpenWindows.ImagePath((uint)p.Id)); })
             .Where(x => x.Exe?.Equals(exe, StringComparison.OrdinalIgnoreCase) ?? false)
-            .Select(x => x.Id).ToList();
+            .Select(x => (x.Id, x.Seen)).ToList();
         // Every matching process is asked to close its windows before anything is killed.
-        foreach (var pid in pids) OpenWindows.CloseAll((uint)pid);   // gently first
+        foreach (var (pid, _) in pids) OpenWindows.CloseAll((uint)pid);   // gently first
         // ...and hard if it didn't listen.
         _ = Task.Run(async () =>
         {
             // The grace period is 6 seconds. After it, Kill(true) also ends the process's
-            // children. Processes that have already exited, or whose ids are gone, are skipped
-            // quietly.
+            // children. Processes that have already exited, whose ids are gone, or whose ids now
+            // belong to a program started since, are skipped quietly.
             await Task.Delay(6000);
-            foreach (var pid in pids) try { using var p = Process.GetProcessById(pid); if (!p.HasExited) p.Kill(true); } catch { }
+            foreach (var (pid, seen) in pids) try { using var p = Process.GetProcessById(pid); if (!p.HasExited && p.StartTime < seen) p.Kill(true); } catch { }
         });
         // Ok only says that some process ran this image. The result comes back before the
         // processes are known to have ended.

@@ -119,8 +119,11 @@ internal sealed class OpenWindows(Func<nint> host, Func<float> scale)
             if (IsWindowVisible(h)) continue;   // already covered by the walk above
             GetWindowThreadProcessId(h, out var pid);
             var exe = ImagePath(pid);
+            // As above, an icon that can't be drawn leaves the entry without one.
+            string? icon = null;
+            try { icon = exe is null ? null : _icons.GetValueOrDefault(exe) ?? await Icons.Png(exe, 32); } catch { }
             list.Add(new WindowItem { Id = h.ToString(), Title = Title(h), App = exe is null ? Title(h) : AppName(exe),
-                Icon = exe is null ? null : _icons.GetValueOrDefault(exe) ?? await Icons.Png(exe, 32), Exe = exe, Monitor = 0, Tray = true });
+                Icon = icon, Exe = exe, Monitor = 0, Tray = true });
         }
         return new WindowsList { Windows = list, Monitors = mons.Count };
     }
@@ -165,8 +168,9 @@ internal sealed class OpenWindows(Func<nint> host, Func<float> scale)
             finally
             {
                 // Each bitmap is deselected before it is deleted. Cleanup runs on every path,
-                // including the early return when PrintWindow fails.
-                SelectObject(srcDc, srcOld); DeleteObject(srcBmp); DeleteObject(dstBmp);
+                // including the early return when PrintWindow fails, where the destination is
+                // still selected.
+                SelectObject(srcDc, srcOld); SelectObject(dstDc, dstOld); DeleteObject(srcBmp); DeleteObject(dstBmp);
                 DeleteDC(srcDc); DeleteDC(dstDc);
                 ReleaseDC(0, screen);
             }

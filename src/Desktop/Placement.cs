@@ -63,7 +63,7 @@ internal static class Placement
         GetWindowThreadProcessId(h, out var pid);
         if (pid == (uint)Environment.ProcessId) return;             // the panel's own windows
         // A process that has exited or cannot be queried is skipped.
-        try { if (Process.GetProcessById((int)pid).StartTime < after) return; }   // an app that was already running
+        try { using var p = Process.GetProcessById((int)pid); if (p.StartTime < after) return; }   // an app that was already running
         catch { return; }
         if ((GetWindowLongW(h, -16) & 0x40000000) != 0              // WS_CHILD — a child window
             || GetWindow(h, 4) != 0)                                // GW_OWNER — a dialog over another window

@@ -114,8 +114,9 @@ internal static class Wifi
             s.Networks.Sort((x, y) => y.Bars.CompareTo(x.Bars));
             // Our own scan in flight, not the radio's internal scan flag.
             s.Scanning = _scanning;
-            // While our scan runs, an empty list is expected, so no error is shown yet.
-            if (s.Networks.Count == 0 && !_scanning)
+            // While our scan runs, an empty list is expected, so no error is shown yet. Nor is one
+            // while connected, when the connected network may be the only one in range.
+            if (s.Networks.Count == 0 && s.Connected is null && !_scanning)
                 s.Error = "No networks found. Windows may need location access turned on for apps to see Wi-Fi names.";
         }
         catch (Exception e)
