@@ -156,7 +156,7 @@ internal sealed class BackEnd : IBackEnd, IWindowAware, IDisposable
         Bridge = WinKeySignals.BridgeHasKey(),
     };
 
-    private void Changed() => Notify?.Invoke("dock.changed", State());
+    private void Changed() => Notify?.Invoke(Methods.DockChanged, State());
 
     /// <summary>A param that isn't there and one that doesn't parse are the same mistake.</summary>
     private static T Read<T>(JsonElement? param) where T : class

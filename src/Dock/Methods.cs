@@ -7,8 +7,7 @@ public sealed class Methods : Bridge.Kit.Ipc.Methods
 {
     public const string DockState = "dock.state";
     /// <summary>
-    /// This is sent, not called. Changed in BackEnd uses the literal "dock.changed", so the two
-    /// must stay equal.
+    /// This is sent, not called.
     /// </summary>
     public const string DockChanged = "dock.changed";
     public const string DockWindows = "dock.windows";
