@@ -347,18 +347,18 @@ internal sealed class OpenWindows(Func<nint> host, Func<float> scale)
             // Fit the window inside the card, letterboxed and centred. DWM stretches
             // to whatever rectangle it is given, so without this a wide window is
             // crushed flat.
-            DwmQueryThumbnailSourceSize(th, out var src0);
+            DwmQueryThumbnailSourceSize(th, out var srcSize);
             var avW = w.W * s; var avH = w.H * s;
             // A source size of 0 would divide by zero, so both sides are held to at least 1.
-            var sw = Math.Max(1, src0.cx); var sh = Math.Max(1, src0.cy);
+            var sw = Math.Max(1, srcSize.cx); var sh = Math.Max(1, srcSize.cy);
             // The smaller of the two ratios fits the whole window inside the card. For example, a
             // 1600x900 source in a 400x400 card gives f = 0.25, drawn at 400x225 and offset 87.5
             // down to centre it.
             var f = Math.Min(avW / sw, avH / sh);
-            var tw = sw * f; var th2 = sh * f;
-            var x = (int)Math.Round(w.X * s + (avW - tw) / 2); var y = (int)Math.Round(w.Y * s + (avH - th2) / 2);
-            var dest = new RECT { Left = x, Top = y, Right = x + (int)Math.Round(tw), Bottom = y + (int)Math.Round(th2) };
-            var src9 = new RECT { Left = 0, Top = 0, Right = sw, Bottom = sh };
+            var fitW = sw * f; var fitH = sh * f;
+            var x = (int)Math.Round(w.X * s + (avW - fitW) / 2); var y = (int)Math.Round(w.Y * s + (avH - fitH) / 2);
+            var dest = new RECT { Left = x, Top = y, Right = x + (int)Math.Round(fitW), Bottom = y + (int)Math.Round(fitH) };
+            var crop = new RECT { Left = 0, Top = 0, Right = sw, Bottom = sh };
             var visible = !(w.Hidden ?? false);
             // Where the area to avoid overlaps the card, show only the largest piece
             // of the window clear of it, cropping the source to match. If too little
@@ -402,7 +402,7 @@ internal sealed class OpenWindows(Func<nint> host, Func<float> scale)
                         // at source x 200.
                         var sx = sw / (double)Math.Max(1, dest.Right - dest.Left);
                         var sy = sh / (double)Math.Max(1, dest.Bottom - dest.Top);
-                        src9 = new RECT { Left = (int)Math.Round((kept.Left - dest.Left) * sx), Top = (int)Math.Round((kept.Top - dest.Top) * sy),
+                        crop = new RECT { Left = (int)Math.Round((kept.Left - dest.Left) * sx), Top = (int)Math.Round((kept.Top - dest.Top) * sy),
                                           Right = (int)Math.Round((kept.Right - dest.Left) * sx), Bottom = (int)Math.Round((kept.Bottom - dest.Top) * sy) };
                         // The destination shrinks to the kept strip and the source is cropped to
                         // match, so the visible part is not stretched.
@@ -414,7 +414,7 @@ internal sealed class OpenWindows(Func<nint> host, Func<float> scale)
             {
                 dwFlags = 0x1F,   // RECTDESTINATION | RECTSOURCE | OPACITY | VISIBLE | SOURCECLIENTAREAONLY
                 rcDestination = dest,
-                rcSource = src9,
+                rcSource = crop,
                 opacity = 255,
                 fVisible = visible,
                 fSourceClientAreaOnly = false,
