@@ -176,7 +176,7 @@ internal sealed class BackEnd : IBackEnd, IWindowAware, IDisposable
     {
         Methods.DockState => State(),
         Methods.DockWindows => await _windows.List(),
-        Methods.DockActivate => OpenA(_windows.Activate(Read<D.WindowId>(param).Id)),
+        Methods.DockActivate => Switched(_windows.Activate(Read<D.WindowId>(param).Id)),
         Methods.DockClose => _windows.Close(Read<D.WindowId>(param).Id),
         Methods.DockApps => await _apps.List(),
         Methods.DockIcons => await _apps.Icons(Read<D.AppsIconsAsk>(param)),
@@ -255,7 +255,7 @@ internal sealed class BackEnd : IBackEnd, IWindowAware, IDisposable
     /// <summary>
     /// Switches to a window that is already open and lets this app get out of the way.
     /// </summary>
-    private D.WindowsResult OpenA(D.WindowsResult w)
+    private D.WindowsResult Switched(D.WindowsResult w)
     {
         if (w.Ok) _window?.Hide();
         return w;
