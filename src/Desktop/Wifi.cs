@@ -12,9 +12,9 @@ namespace Bridge.Desktop;
 /// Wi-Fi power toggle and network picker over the WinRT Wi-Fi and radio APIs.
 internal static class Wifi
 {
-    private static WiFiAdapter _adapter;
+    private static WiFiAdapter? _adapter;
     private static bool _scanning;
-    private static Task _scan;
+    private static Task? _scan;
 
     // One scan at a time; while it runs, Get() reports Scanning.
     private static async Task Scan(WiFiAdapter a)
@@ -36,7 +36,7 @@ internal static class Wifi
         }
     }
 
-    private static async Task<WiFiAdapter> Adapter()
+    private static async Task<WiFiAdapter?> Adapter()
     {
         // Only a found adapter is cached. Denied access or no adapter returns null and is retried
         // on the next call, so turning Location on later takes effect without a restart.
@@ -47,14 +47,14 @@ internal static class Wifi
         return _adapter = adapters.FirstOrDefault();
     }
 
-    private static async Task<Windows.Devices.Radios.Radio> RadioOf(RadioKind kind)
+    private static async Task<Radio?> RadioOf(RadioKind kind)
     {
         // First access here may prompt; the radio either responds or is absent.
         try
         {
             // The result is ignored. Denied access shows up as a null or unusable radio instead.
-            await Windows.Devices.Radios.Radio.RequestAccessAsync();
-            var all = await Windows.Devices.Radios.Radio.GetRadiosAsync();
+            await Radio.RequestAccessAsync();
+            var all = await Radio.GetRadiosAsync();
             // Only the first radio of the requested kind is used.
             return all.FirstOrDefault(r => r.Kind == kind);
         }
